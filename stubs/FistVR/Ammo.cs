@@ -12,7 +12,6 @@ namespace FistVR
     public enum FireArmRoundType
     {
         a12gauge,
-        a9x19,
         a8x57
     }
 

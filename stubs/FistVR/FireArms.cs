@@ -106,8 +106,7 @@ namespace FistVR
         public enum FireSelectorModeType
         {
             Safe,
-            Single,
-            FullAuto
+            Single
         }
 
         [Serializable]

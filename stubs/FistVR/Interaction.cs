@@ -372,7 +372,6 @@ namespace FistVR
 
     public enum FVRPooledAudioType
     {
-        Generic,
         UIChirp
     }
 

@@ -38,11 +38,6 @@ namespace UnityEngine
             float cos = Mathf.Clamp((from.x * to.x + from.y * to.y) / denominator, -1f, 1f);
             return (float)Math.Acos(cos) * Mathf.Rad2Deg;
         }
-
-        public override string ToString()
-        {
-            return "(" + x.ToString("F2") + ", " + y.ToString("F2") + ")";
-        }
     }
 
     public struct Vector3

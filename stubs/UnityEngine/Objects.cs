@@ -7,7 +7,6 @@
  * hierarchy at the copies. Nothing is drawn and there is no physics.
  */
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 
@@ -47,11 +46,6 @@ namespace UnityEngine
         public override int GetHashCode()
         {
             return base.GetHashCode();
-        }
-
-        public override string ToString()
-        {
-            return name;
         }
 
         /// <summary>
@@ -114,10 +108,6 @@ namespace UnityEngine
 
         public string tag = "Untagged";
         public int layer;
-
-        public GameObject() : this("New Game Object")
-        {
-        }
 
         public GameObject(string name)
         {
@@ -330,12 +320,6 @@ namespace UnityEngine
             set { m_gameObject.name = value; }
         }
 
-        public string tag
-        {
-            get { return m_gameObject.tag; }
-            set { m_gameObject.tag = value; }
-        }
-
         public T GetComponent<T>() where T : class { return m_gameObject.GetComponent<T>(); }
         public T[] GetComponents<T>() where T : class { return m_gameObject.GetComponents<T>(); }
         public T GetComponentInChildren<T>(bool includeInactive = false) where T : class { return m_gameObject.GetComponentInChildren<T>(includeInactive); }
@@ -446,10 +430,6 @@ namespace UnityEngine
 
     public class Mesh : Object
     {
-        public Mesh()
-        {
-        }
-
         public Mesh(string name)
         {
             this.name = name;
@@ -534,7 +514,7 @@ namespace UnityEngine
 
     /// <summary>
     /// Copies what the engine serializes: public and [SerializeField] instance fields of types it
-    /// can store, with arrays, lists and [Serializable] classes copied by value and engine objects
+    /// can store, with arrays and [Serializable] classes copied by value and engine objects
     /// inside the copied hierarchy replaced by their copies.
     /// </summary>
     internal static class Serialization
@@ -558,10 +538,6 @@ namespace UnityEngine
             if (type.IsArray)
             {
                 return IsStorable(type.GetElementType());
-            }
-            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
-            {
-                return IsStorable(type.GetGenericArguments()[0]);
             }
             return type.IsValueType || type == typeof(string) || typeof(Object).IsAssignableFrom(type) || Attribute.IsDefined(type, typeof(SerializableAttribute));
         }
@@ -588,19 +564,8 @@ namespace UnityEngine
                 }
                 return copy;
             }
-            IList list = value as IList;
             object result = Activator.CreateInstance(value.GetType());
-            if (list != null)
-            {
-                foreach (object item in list)
-                {
-                    ((IList)result).Add(CopyValue(item, map));
-                }
-            }
-            else
-            {
-                CopyFields(value, result, map);
-            }
+            CopyFields(value, result, map);
             return result;
         }
     }

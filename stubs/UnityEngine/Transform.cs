@@ -63,7 +63,6 @@ namespace UnityEngine
         public Transform parent
         {
             get { return m_parent; }
-            set { SetParent(value); }
         }
 
         public Vector3 TransformPoint(Vector3 localPoint)
