@@ -138,8 +138,11 @@ public class SelbstladerTests : SceneTest
     {
         Rifle();
         FVRAlternateGrip foregrip = m_rifle.transform.Find("Foregrip").GetComponent<FVRAlternateGrip>();
+        Grab(Right, m_rifle);
         Grab(Left, foregrip);
         PullGuard(Right, -0.03f);
+        Assert.True(m_rifle.IsHeld && m_rifle.IsAltHeld);
+        Assert.Same(Left, m_rifle.m_hand);
         Move(Right, new Vector3(0f, 0.03f, 0f), 3);
         Frames(5);
         Assert.False(m_rifle.TriggerGuard.IsOpen);

@@ -158,6 +158,25 @@ namespace FistVR
         }
 
         /// <summary>
+        /// Let go by its main hand, the object stays held by another hand on one of its alternate
+        /// grips, with IsAltHeld set.
+        /// </summary>
+        public override void EndInteraction(FVRViveHand hand)
+        {
+            base.EndInteraction(hand);
+            foreach (FVRAlternateGrip grip in GetComponentsInChildren<FVRAlternateGrip>(true))
+            {
+                if (grip.PrimaryObject == this && grip.IsHeld && grip.m_hand != hand)
+                {
+                    IsHeld = true;
+                    m_hand = grip.m_hand;
+                    IsAltHeld = true;
+                    break;
+                }
+            }
+        }
+
+        /// <summary>
         /// A new, awake copy made as Instantiate makes one, from the prefab this object was spawned
         /// from (or from this object when it has none), placed where this object is.
         /// </summary>
@@ -203,8 +222,8 @@ namespace FistVR
     }
 
     /// <summary>
-    /// A second grip: held while its object's main grip is not, it makes the object held by that
-    /// hand with IsAltHeld set.
+    /// A second grip: held while its object's main grip is not (grabbed so, or left so when the main
+    /// hand lets go), it makes the object held by that hand with IsAltHeld set.
     /// </summary>
     public class FVRAlternateGrip : FVRInteractiveObject
     {
