@@ -263,6 +263,9 @@ public class ManualTubeLoad : FVRInteractiveObject
                     m_loadingRound.SetAllCollidersToLayer(false, "Default");
                     m_loadingRound = null;
                     m_loadingHand = null;
+                    // The shell is still near point 1, so the same cooldown keeps it from engaging
+                    // again at once.
+                    m_loadCooldownTimer = 0.15f;
                     m_slideProgress = 0f;
                     m_carrierProgress = 0f;
                     if (debug) Debug.Log("ManualTubeLoad DIAGNOSTIC: Hand pulled backward past entrance. Shell disengaged back to hand.");

@@ -452,13 +452,14 @@ public class Selbstlader1916 : ClosedBoltWeapon
         // through the selector.
         bool hasFireSelectorModes = FireSelector_Modes != null && FireSelector_Modes.Length > 0 && FireSelectorModeIndex >= 0 && FireSelectorModeIndex < FireSelector_Modes.Length;
         ClosedBoltWeapon.FireSelectorModeType originalModeType = ClosedBoltWeapon.FireSelectorModeType.Single;
+        int originalModeIndex = FireSelectorModeIndex;
         if (isGuardOpen)
         {
             if (hasFireSelectorModes)
             {
                 originalModeType = FireSelector_Modes[FireSelectorModeIndex].ModeType;
-                // The real mode is saved first and written back right after
-                // base.UpdateInteraction.
+                // The real mode is saved first and written back to the same slot right after
+                // base.UpdateInteraction, even if the selector moved in between.
                 FireSelector_Modes[FireSelectorModeIndex].ModeType = ClosedBoltWeapon.FireSelectorModeType.Safe;
             }
         }
@@ -470,7 +471,7 @@ public class Selbstlader1916 : ClosedBoltWeapon
         {
             if (hasFireSelectorModes)
             {
-                FireSelector_Modes[FireSelectorModeIndex].ModeType = originalModeType;
+                FireSelector_Modes[originalModeIndex].ModeType = originalModeType;
 
                 // Require the trigger to be released again if it is still held
                 if (hand != null && hand.Input.TriggerFloat >= TriggerResetThreshold)

@@ -228,6 +228,15 @@ public class SelbstladerTests : SceneTest
         Assert.Equal(0, m_rifle.ShotsFired);
         AssertAngle(0f, m_rifle.Trigger.localEulerAngles.x);
         Assert.Equal(ClosedBoltWeapon.FireSelectorModeType.Single, m_rifle.FireSelector_Modes[1].ModeType);
+        Right.IsInStreamlinedMode = false;
+        Right.Input.TouchpadDown = true;
+        Right.Input.TouchpadAxes = Vector2.left;
+        Frames(1);
+        Assert.Equal(ClosedBoltWeapon.FireSelectorModeType.Safe, m_rifle.FireSelector_Modes[0].ModeType);
+        Right.Input.TouchpadDown = true;
+        Frames(1);
+        Right.IsInStreamlinedMode = true;
+        Assert.Equal(ClosedBoltWeapon.FireSelectorModeType.Single, m_rifle.FireSelector_Modes[1].ModeType);
         PressAX();
         Assert.Equal(0, m_rifle.ShotsFired);
         Right.Input.TriggerFloat = 0f;

@@ -164,12 +164,17 @@ namespace FistVR
         }
 
         /// <summary>
-        /// The firing hand: the trigger re-arms when let up and fires once per pull off Safe, and
-        /// BY held is the bolt catch button.
+        /// The firing hand: a classic touchpad press to the left steps the fire selector to the
+        /// next mode, the trigger re-arms when let up and fires once per pull off Safe, and BY
+        /// held is the bolt catch button.
         /// </summary>
         public override void UpdateInteraction(FVRViveHand hand)
         {
             base.UpdateInteraction(hand);
+            if (!hand.IsInStreamlinedMode && hand.Input.TouchpadDown && hand.Input.TouchpadAxes.x < -0.5f && FireSelector_Modes.Length > 0)
+            {
+                FireSelectorModeIndex = (FireSelectorModeIndex + 1) % FireSelector_Modes.Length;
+            }
             m_triggerFloat = hand.Input.TriggerFloat;
             if (m_triggerFloat < TriggerResetThreshold)
             {
