@@ -48,7 +48,7 @@ public class Selbstlader1916 : ClosedBoltWeapon
     public GameObject MagGrabTriggerObject;
 
     [Tooltip("Optional handling audio played once when grabbing the bolt while it is locked closed by the safety or unpushed hold-open tabs.")]
-    public FistVR.AudioEvent Audio_BoltLockedClick;
+    public AudioEvent Audio_BoltLockedClick;
 
     [Header("Trigger Guard Latch Visuals")]
     [Tooltip("Optional transform for the small release catch button at the front of the trigger guard.")]
@@ -286,7 +286,7 @@ public class Selbstlader1916 : ClosedBoltWeapon
         // held.
         IsBoltCatchButtonHeld = isHoldOpenEngaged;
 
-        bool safetyModeTemporarilyDisabled = false;
+        bool safetyModeTemporarilyEngaged = false;
         // Bounds check on FireSelectorModeIndex; when it fails, no mode is swapped here or
         // restored after the base update.
         bool hasFireSelectorModes = FireSelector_Modes != null && FireSelector_Modes.Length > 0 && FireSelectorModeIndex >= 0 && FireSelectorModeIndex < FireSelector_Modes.Length;
@@ -342,13 +342,13 @@ public class Selbstlader1916 : ClosedBoltWeapon
                 if (!IsWeaponOnSafe())
                 {
                     // The swap happens only when the weapon is not already on Safe and the index
-                    // is valid; safetyModeTemporarilyDisabled records that a restore is owed after
+                    // is valid; safetyModeTemporarilyEngaged records that a restore is owed after
                     // the base update.
                     if (hasFireSelectorModes)
                     {
                         originalModeType = FireSelector_Modes[FireSelectorModeIndex].ModeType;
                         FireSelector_Modes[FireSelectorModeIndex].ModeType = ClosedBoltWeapon.FireSelectorModeType.Safe;
-                        safetyModeTemporarilyDisabled = true;
+                        safetyModeTemporarilyEngaged = true;
                     }
                 }
 
@@ -381,7 +381,7 @@ public class Selbstlader1916 : ClosedBoltWeapon
         base.FVRUpdate();
 
         // Restore safety selector state
-        if (safetyModeTemporarilyDisabled)
+        if (safetyModeTemporarilyEngaged)
         {
             // originalModeType holds the real mode read before the swap, so the selector is back
             // to its true state before anything outside the base update reads it.
@@ -391,9 +391,9 @@ public class Selbstlader1916 : ClosedBoltWeapon
             }
         }
 
-        // Holds the bolt's lock state after the base update, not a magazine state; it becomes next
-        // update's m_wasBoltLockedLastFrame.
-        bool isMagNowLocked = Bolt != null && Bolt.IsBoltLocked();
+        // The bolt's lock state after the base update; it becomes next update's
+        // m_wasBoltLockedLastFrame.
+        bool isBoltNowLocked = Bolt != null && Bolt.IsBoltLocked();
         // Only the Forward position counts as in battery; any other position marks the bolt as out
         // of battery below.
         bool isBoltNowInBattery = Bolt != null && Bolt.CurPos == ClosedBolt.BoltPos.Forward;
@@ -420,14 +420,14 @@ public class Selbstlader1916 : ClosedBoltWeapon
         }
 
         // Reliably catch bolt release / ejection pop-back
-        if (m_wasBoltLockedLastFrame && !isMagNowLocked && HoldOpenTabs != null && HoldOpenTabs.AutoResetWhenBoltReleases)
+        if (m_wasBoltLockedLastFrame && !isBoltNowLocked && HoldOpenTabs != null && HoldOpenTabs.AutoResetWhenBoltReleases)
         {
             // Uses the same last-update lock state as the earlier check, so a release seen before
             // the base update can reset the latch here a second time.
             HoldOpenTabs.ResetLatch();
         }
 
-        m_wasBoltLockedLastFrame = isMagNowLocked;
+        m_wasBoltLockedLastFrame = isBoltNowLocked;
 
         // Hold the trigger forward while on safe or blocked by the trigger guard
         if (HasTrigger && Trigger != null)
