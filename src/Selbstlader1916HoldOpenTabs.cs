@@ -266,7 +266,7 @@ public class Selbstlader1916HoldOpenTabs : FVRInteractiveObject
 
         // MoveTowards caps each step at SlideSpeed × deltaTime; at 12 per second and 90 frames per
         // second that is about 0.13, so a full slide takes roughly 0.08 s.
-        float nextLerp = Mathf.MoveTowards(m_currentLerp, m_targetLerp, UnityEngine.Time.deltaTime * SlideSpeed);
+        float nextLerp = Mathf.MoveTowards(m_currentLerp, m_targetLerp, Time.deltaTime * SlideSpeed);
         // Transforms are written only when the lerp value actually changes, so a tab at rest is
         // not repositioned every frame.
         if (Mathf.Abs(nextLerp - m_currentLerp) > Mathf.Epsilon)

@@ -251,7 +251,7 @@ public class Selbstlader1916TriggerGuard : FVRInteractiveObject
         base.FVRUpdate();
 
         // At the default 540°/s, a 15° swing from 0 to 15 takes about 0.028 s.
-        float nextAngle = Mathf.MoveTowards(m_currentAngle, m_targetAngle, UnityEngine.Time.deltaTime * SwingSpeedDegPerSec);
+        float nextAngle = Mathf.MoveTowards(m_currentAngle, m_targetAngle, Time.deltaTime * SwingSpeedDegPerSec);
         if (Mathf.Abs(nextAngle - m_currentAngle) > Mathf.Epsilon)
         {
             m_currentAngle = nextAngle;
