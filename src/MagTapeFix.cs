@@ -141,10 +141,6 @@ public class MagTapeFix : FVRFireArmMagazine
     /// </summary>
     private float m_flipLerp = 1f;
 
-    public MagTapeFix()
-    {
-    }
-
     /// <summary>
     /// Editor helper: pose FlipPivot in the scene, then run this to store its current local pose;
     /// localEulerAngles returns values from 0 to 360, which Quaternion.Euler reads the same way.
@@ -193,7 +189,7 @@ public class MagTapeFix : FVRFireArmMagazine
         UpdateInactiveDisplay();
         if (FlipPivot == null)
         {
-            Debug.LogError("[MagTapeFix] FlipPivot is not assigned on " + base.gameObject.name);
+            Debug.LogError("[MagTapeFix] FlipPivot is not assigned on " + gameObject.name);
         }
     }
 
@@ -514,7 +510,7 @@ public class MagTapeFix : FVRFireArmMagazine
 
         if (!instant && FlipSoundEvent != null)
         {
-            SM.PlayGenericSound(FlipSoundEvent, base.transform.position);
+            SM.PlayGenericSound(FlipSoundEvent, transform.position);
         }
 
         if (instant)

@@ -45,7 +45,7 @@ public class MagTapeFixTrigger : FVRFireArmReloadTriggerMag
         }
         else
         {
-            Debug.LogError("[MagTapeFixTrigger] Missing DualMag reference on " + base.gameObject.name);
+            Debug.LogError("[MagTapeFixTrigger] Missing DualMag reference on " + gameObject.name);
         }
     }
 
