@@ -257,21 +257,21 @@ public class MagTapeFix : FVRFireArmMagazine
     /// </summary>
     public override GameObject DuplicateFromSpawnLock(FVRViveHand hand)
     {
-        GameObject gameObject = base.DuplicateFromSpawnLock(hand);
-        if (gameObject != null)
+        GameObject dupObject = base.DuplicateFromSpawnLock(hand);
+        if (dupObject != null)
         {
-            MagTapeFix component = gameObject.GetComponent<MagTapeFix>();
-            if (component != null)
+            MagTapeFix dupMag = dupObject.GetComponent<MagTapeFix>();
+            if (dupMag != null)
             {
-                if (component.m_inactiveRounds == null || component.m_inactiveRounds.Length != component.m_capacity)
+                if (dupMag.m_inactiveRounds == null || dupMag.m_inactiveRounds.Length != dupMag.m_capacity)
                 {
-                    component.InitInactiveStorage();
+                    dupMag.InitInactiveStorage();
                 }
-                component.m_inactiveRounds = new FVRLoadedRound[component.m_capacity];
-                component.m_inactiveNumRounds = 0;
+                dupMag.m_inactiveRounds = new FVRLoadedRound[dupMag.m_capacity];
+                dupMag.m_inactiveNumRounds = 0;
                 if (m_inactiveRounds != null)
                 {
-                    int count = Mathf.Min(m_inactiveNumRounds, Mathf.Min(m_inactiveRounds.Length, component.m_capacity));
+                    int count = Mathf.Min(m_inactiveNumRounds, Mathf.Min(m_inactiveRounds.Length, dupMag.m_capacity));
                     for (int i = 0; i < count; i++)
                     {
                         if (m_inactiveRounds[i] != null && m_inactiveRounds[i].LR_Mesh != null)
@@ -281,22 +281,22 @@ public class MagTapeFix : FVRFireArmMagazine
                             dupRound.LR_Mesh = m_inactiveRounds[i].LR_Mesh;
                             dupRound.LR_Material = m_inactiveRounds[i].LR_Material;
                             dupRound.LR_ObjectWrapper = m_inactiveRounds[i].LR_ObjectWrapper;
-                            component.m_inactiveRounds[component.m_inactiveNumRounds] = dupRound;
-                            component.m_inactiveNumRounds++;
+                            dupMag.m_inactiveRounds[dupMag.m_inactiveNumRounds] = dupRound;
+                            dupMag.m_inactiveNumRounds++;
                         }
                     }
                 }
-                component.m_isSideBActive = m_isSideBActive;
-                if (component.m_isSideBActive)
+                dupMag.m_isSideBActive = m_isSideBActive;
+                if (dupMag.m_isSideBActive)
                 {
-                    component.SwapVisualReferences();
+                    dupMag.SwapVisualReferences();
                 }
-                component.ApplyFlipStateImmediate();
-                component.UpdateBulletDisplay();
-                component.UpdateInactiveDisplay();
+                dupMag.ApplyFlipStateImmediate();
+                dupMag.UpdateBulletDisplay();
+                dupMag.UpdateInactiveDisplay();
             }
         }
-        return gameObject;
+        return dupObject;
     }
 
     /// <summary>
@@ -352,9 +352,9 @@ public class MagTapeFix : FVRFireArmMagazine
     /// </summary>
     protected void SwapVisualReferences()
     {
-        GameObject[] tempDull = DisplayBullets;
+        GameObject[] tempDb = DisplayBullets;
         DisplayBullets = InactiveDisplayBullets;
-        InactiveDisplayBullets = tempDull;
+        InactiveDisplayBullets = tempDb;
 
         MeshFilter[] tempDmf = DisplayMeshFilters;
         DisplayMeshFilters = InactiveDisplayMeshFilters;
@@ -607,14 +607,14 @@ public class MagTapeFix : FVRFireArmMagazine
         else
         {
             // Display slot j shows round count-1-j. Example: 3 rounds on 5 bullets shows rounds 2,
-            // 1 and 0 on bullets 0 to 2 and hides bullets 3 and 4. i2 also steps down for null
-            // bullets, so slots and rounds stay aligned.
-            int i2 = m_inactiveNumRounds - 1;
+            // 1 and 0 on bullets 0 to 2 and hides bullets 3 and 4. roundIndex also steps down for
+            // null bullets, so slots and rounds stay aligned.
+            int roundIndex = m_inactiveNumRounds - 1;
             for (int j = 0; j < InactiveDisplayBullets.Length; j++)
             {
                 if (InactiveDisplayBullets[j] != null)
                 {
-                    if (j >= m_inactiveNumRounds || i2 < 0 || m_inactiveRounds[i2] == null)
+                    if (j >= m_inactiveNumRounds || roundIndex < 0 || m_inactiveRounds[roundIndex] == null)
                     {
                         InactiveDisplayBullets[j].SetActive(false);
                     }
@@ -625,15 +625,15 @@ public class MagTapeFix : FVRFireArmMagazine
                         // where their arrays are shorter or the entry is null.
                         if (InactiveDisplayMeshFilters != null && j < InactiveDisplayMeshFilters.Length && InactiveDisplayMeshFilters[j] != null)
                         {
-                            InactiveDisplayMeshFilters[j].mesh = m_inactiveRounds[i2].LR_Mesh;
+                            InactiveDisplayMeshFilters[j].mesh = m_inactiveRounds[roundIndex].LR_Mesh;
                         }
                         if (InactiveDisplayRenderers != null && j < InactiveDisplayRenderers.Length && InactiveDisplayRenderers[j] != null)
                         {
-                            InactiveDisplayRenderers[j].material = m_inactiveRounds[i2].LR_Material;
+                            InactiveDisplayRenderers[j].material = m_inactiveRounds[roundIndex].LR_Material;
                         }
                     }
                 }
-                i2--;
+                roundIndex--;
             }
         }
 
@@ -643,10 +643,10 @@ public class MagTapeFix : FVRFireArmMagazine
             // An odd round count mirrors each bullet's X offset, and an even count restores the
             // stored positions; with 5 rounds, a bullet stored at x 0.004 goes to x -0.004. Only
             // bullets that have a stored position are moved.
-            int num2 = Mathf.Min(InactiveDisplayBullets.Length, m_inactiveDisplayStartPositions.Length);
+            int storedCount = Mathf.Min(InactiveDisplayBullets.Length, m_inactiveDisplayStartPositions.Length);
             if (m_inactiveNumRounds % 2 == 1)
             {
-                for (int k = 0; k < num2; k++)
+                for (int k = 0; k < storedCount; k++)
                 {
                     if (InactiveDisplayBullets[k] != null)
                     {
@@ -656,7 +656,7 @@ public class MagTapeFix : FVRFireArmMagazine
             }
             else
             {
-                for (int l = 0; l < num2; l++)
+                for (int l = 0; l < storedCount; l++)
                 {
                     if (InactiveDisplayBullets[l] != null)
                     {
