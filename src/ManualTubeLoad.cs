@@ -222,8 +222,7 @@ public class ManualTubeLoad : FVRInteractiveObject
 
             // Records the hand's distance along the rail. Later movement is measured from here, so
             // the shell starts at point 1 wherever inside the detect radius the hand was.
-            float handDot = Vector3.Dot(m_loadingHand.Input.Pos - CarrierComparePoint1.position, railDir);
-            m_startHandOffset = handDot;
+            m_startHandOffset = Vector3.Dot(m_loadingHand.Input.Pos - CarrierComparePoint1.position, railDir);
             m_slideProgress = 0f;
             m_lastTickProgress = 0f;
 
