@@ -82,10 +82,10 @@ public class DualChargingHandleHooks : MonoBehaviour
         {
             // A positive dot product means the handle lies to the palm's right along the handle's
             // own right axis, so the palm is on the left side.
-            Vector3 attachPoint = (Handle.transform.position - Handle.m_hand.PalmTransform.position).normalized;
+            Vector3 palmToHandle = (Handle.transform.position - Handle.m_hand.PalmTransform.position).normalized;
             Vector3 localSide = Handle.transform.right;
 
-            if (Vector3.Dot(attachPoint, localSide) > 0f)
+            if (Vector3.Dot(palmToHandle, localSide) > 0f)
             {
                 leftActive = true;
             }
