@@ -120,7 +120,6 @@ public class GripLaser : FVRAlternateGrip
 
         Vector2 touchpadAxes = hand.Input.TouchpadAxes;
 
-        // In streamlined mode the BY button toggles the laser.
         if (hand.IsInStreamlinedMode)
         {
             // In streamlined mode, BY toggles the laser
